@@ -49,8 +49,6 @@ namespace MedibangSorter
                             {
                                 Console.WriteLine(files[i], sFilePath + "\\output\\" + lNames[j] + ".mdp");
                                 System.IO.File.Copy(files[i], sFilePath + "\\output\\" + lNames[j] + ".mdp");
-                                // Moves the original only after its copy has been made.
-                                System.IO.File.Move(files[i], sFilePath + "\\Scanned Originals\\" + Path.GetFileName(files[i]));
                         
                             }
                             catch (Exception ex)
@@ -71,8 +69,12 @@ namespace MedibangSorter
                                 }
                                 Console.WriteLine(files[i], sFilePath + "\\output\\" + lNames[j] + " (" + failSafe + ") .mdp");
                                 System.IO.File.Copy(files[i], sFilePath + "\\output\\" + removeIllegalChars(lNames[j]) + " (" + failSafe + ") .mdp");
-                                System.IO.File.Move(files[i], sFilePath + "\\Scanned Originals\\" + Path.GetFileName(files[i]));
                             }
+                        }
+                        // Moves the original once, after the copies for all its date layers have been made.
+                        if (lNames.Count > 0)
+                        {
+                            System.IO.File.Move(files[i], sFilePath + "\\Scanned Originals\\" + Path.GetFileName(files[i]));
                         }
 
                     }
@@ -155,8 +157,8 @@ namespace MedibangSorter
 
         static bool isValidExtention(string sPath, string sExtension)
         {
-           // Contains matches "mdp" anywhere in the lower-cased path, not only at the end.
-           if (sPath.ToLower().Contains(sExtension))
+           // Compares the file's extension, case-insensitively.
+           if (Path.GetExtension(sPath).ToLower() == "." + sExtension.ToLower())
             {
                 return true;
             }
