@@ -47,7 +47,7 @@ namespace MedibangSorter
                             // catch then retries with a numbered name.
                             try
                             {
-                                Console.WriteLine(files[i], sFilePath + "\\output\\" + lNames[j] + ".mdp");
+                                Console.WriteLine(files[i] + " -> " + sFilePath + "\\output\\" + lNames[j] + ".mdp");
                                 System.IO.File.Copy(files[i], sFilePath + "\\output\\" + lNames[j] + ".mdp");
                         
                             }
@@ -67,14 +67,25 @@ namespace MedibangSorter
                                         continue;
                                     }
                                 }
-                                Console.WriteLine(files[i], sFilePath + "\\output\\" + lNames[j] + " (" + failSafe + ") .mdp");
+                                Console.WriteLine(files[i] + " -> " + sFilePath + "\\output\\" + lNames[j] + " (" + failSafe + ") .mdp");
                                 System.IO.File.Copy(files[i], sFilePath + "\\output\\" + removeIllegalChars(lNames[j]) + " (" + failSafe + ") .mdp");
                             }
                         }
                         // Moves the original once, after the copies for all its date layers have been made.
+                        // If the move fails, for example because the name is taken in Scanned Originals,
+                        // the original stays where it is and the next file is tried.
                         if (lNames.Count > 0)
                         {
-                            System.IO.File.Move(files[i], sFilePath + "\\Scanned Originals\\" + Path.GetFileName(files[i]));
+                            try
+                            {
+                                System.IO.File.Move(files[i], sFilePath + "\\Scanned Originals\\" + Path.GetFileName(files[i]));
+                            }
+                            catch (IOException ex)
+                            {
+                                Console.ForegroundColor = ConsoleColor.Red;
+                                Console.WriteLine("Could not move " + files[i] + ": " + ex.Message);
+                                Console.ForegroundColor = ConsoleColor.White;
+                            }
                         }
 
                     }
@@ -168,9 +179,13 @@ namespace MedibangSorter
         static List<string> f_getLayerNamesFromFile(string sPath)
         {
             string content = System.IO.File.ReadAllText(sPath);
-            // Only the part before the closing Layers tag is scanned. If the tag is missing,
-            // IndexOf gives -1 and Substring throws.
+            // Only the part before the closing Layers tag is scanned. If the tag is missing, the
+            // file gives no names and is skipped.
             int iIndex = content.IndexOf("</Layers>");
+            if (iIndex < 0)
+            {
+                return new List<string>();
+            }
             content = content.Substring(0,iIndex);
             List<string> lNames = new List<string>();
             while (true)

@@ -80,13 +80,21 @@ namespace MedibangSorter
         {
             string folder = Folder();
             Mdp(folder, "c.mdp", "2022-01-01", "2022-01-02");
+            // An original whose name is taken in Scanned Originals stays where it is.
+            Mdp(folder, "d.mdp", "2022-02-02");
+            Directory.CreateDirectory(Path.Combine(folder, "Scanned Originals"));
+            File.WriteAllText(Path.Combine(folder, "Scanned Originals", "d.mdp"), "older");
 
-            Run(folder);
+            string output = Run(folder);
 
             Assert.True(File.Exists(Path.Combine(folder, "output", "2022-01-01.mdp")));
             Assert.True(File.Exists(Path.Combine(folder, "output", "2022-01-02.mdp")));
             Assert.True(File.Exists(Path.Combine(folder, "Scanned Originals", "c.mdp")));
             Assert.False(File.Exists(Path.Combine(folder, "c.mdp")));
+            Assert.True(File.Exists(Path.Combine(folder, "output", "2022-02-02.mdp")));
+            Assert.True(File.Exists(Path.Combine(folder, "d.mdp")));
+            Assert.Equal("older", File.ReadAllText(Path.Combine(folder, "Scanned Originals", "d.mdp")));
+            Assert.Contains("Could not move " + Path.Combine(folder, "d.mdp"), output);
         }
 
         [Fact]
@@ -131,6 +139,10 @@ namespace MedibangSorter
             var names = (List<string>)read.Invoke(null, new object[] { Path.Combine(folder, "a.mdp") });
 
             Assert.Equal(new[] { "2020-01-01", "x 📅", "y 📆", "z 🗓" }, names);
+
+            // A file without the closing Layers tag gives no names.
+            File.WriteAllText(Path.Combine(folder, "b.mdp"), "<Mdiapp><Layers><Layer name=\"2020-01-01\"/>");
+            Assert.Empty((List<string>)read.Invoke(null, new object[] { Path.Combine(folder, "b.mdp") }));
         }
 
         [Fact]
