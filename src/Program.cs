@@ -33,7 +33,7 @@ namespace MedibangSorter
                         Console.WriteLine("Trying " + files[i]);
                         Console.ForegroundColor = ConsoleColor.White;
                         printStatusBar(files.Length, i);
-                        List<string> lNames = f_getLayerNamesFromFile(files[i]);
+                        List<string> lNames = getLayerNamesFromFile(files[i]);
 
                         for (int j = 0; j != lNames.Count; j++)
                         {
@@ -176,7 +176,7 @@ namespace MedibangSorter
             return false;
         }
 
-        static List<string> f_getLayerNamesFromFile(string sPath)
+        static List<string> getLayerNamesFromFile(string sPath)
         {
             string content = System.IO.File.ReadAllText(sPath);
             // Only the part before the closing Layers tag is scanned. If the tag is missing, the

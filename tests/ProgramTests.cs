@@ -135,7 +135,7 @@ namespace MedibangSorter
             string folder = JobTests.Folder();
             JobTests.Mdp(folder, "a.mdp", "2020-01-01", "x 📅", "y 📆", "z 🗓", "Background", "x2020");
 
-            var read = typeof(Program).GetMethod("f_getLayerNamesFromFile", BindingFlags.NonPublic | BindingFlags.Static);
+            var read = typeof(Program).GetMethod("getLayerNamesFromFile", BindingFlags.NonPublic | BindingFlags.Static);
             var names = (List<string>)read.Invoke(null, new object[] { Path.Combine(folder, "a.mdp") });
 
             Assert.Equal(new[] { "2020-01-01", "x 📅", "y 📆", "z 🗓" }, names);
