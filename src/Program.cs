@@ -124,19 +124,17 @@ namespace MedibangSorter
 
         public static string removeNonWhitelisted(string sInput)
         {
-            char[] numbers = sInput.ToCharArray();
-
             string finalString = sInput;
 
             // Walks from the end. Remove(i) cuts everything from i onward, so a disallowed
             // character also drops whatever follows it. The loop stops before index 0, so the
             // first character is never checked.
-            for (int i = numbers.Length - 1; i > 0; i--)
+            for (int i = sInput.Length - 1; i > 0; i--)
             {
                 // 48 to 57 are the digits 0 to 9. 45 is '-', and 40 and 41 are the parentheses.
-                if (numbers[i] < 48 || numbers[i] > 57)
+                if (sInput[i] < 48 || sInput[i] > 57)
                 {
-                    if (numbers[i] != 45 && numbers[i] != 40 && numbers[i] != 41)
+                    if (sInput[i] != 45 && sInput[i] != 40 && sInput[i] != 41)
                     {
                         finalString = finalString.Remove(i);
                     }
@@ -163,7 +161,7 @@ namespace MedibangSorter
 
         public static float getProcentageOf(float iSmall, float iLarge)
         {
-            return (float)(iSmall / iLarge) * 100.0f;
+            return iSmall / iLarge * 100.0f;
         }
 
         static bool isValidExtention(string sPath, string sExtension)
@@ -190,7 +188,6 @@ namespace MedibangSorter
             List<string> lNames = new List<string>();
             while (true)
             {
-                char[] chars = content.ToCharArray();
                 int iBeginning = content.IndexOf("name=");
                 if (iBeginning > 0)
                 {
@@ -200,7 +197,7 @@ namespace MedibangSorter
                     int iEnding = iBeginning;
 
                     // Reads up to the next double quote, which ends the attribute value.
-                    for (; chars[iEnding] != '\u0022';)
+                    while (content[iEnding] != '"')
                     {
                         iEnding++;
                     }
