@@ -131,10 +131,9 @@ namespace MedibangSorter
             // first character is never checked.
             for (int i = sInput.Length - 1; i > 0; i--)
             {
-                // 48 to 57 are the digits 0 to 9. 45 is '-', and 40 and 41 are the parentheses.
-                if (sInput[i] < 48 || sInput[i] > 57)
+                if (sInput[i] < '0' || sInput[i] > '9')
                 {
-                    if (sInput[i] != 45 && sInput[i] != 40 && sInput[i] != 41)
+                    if (sInput[i] != '-' && sInput[i] != '(' && sInput[i] != ')')
                     {
                         finalString = finalString.Remove(i);
                     }
